@@ -1,0 +1,26 @@
+using jalriVan.Data;
+using jalriVan.Models;
+using jalriVan.Views;
+using Xamarin.Forms;
+using static jalriVan.Data.ShareVariableBank;
+using Android;
+using Android.Content;
+using Android.Locations;
+using Android.OS;
+using Android.Util;
+using Android.Widget;
+
+namespace jalriVan.Droid
+{
+	public class OpenSettingService : IOpenSettings
+	{
+		/// <summary>
+		/// Despite the member name, this opens the location source settings screen.
+		/// </summary>
+		void IOpenSettings.StartInputMethodSettings()
+		{
+			var intent = new Intent(Android.Provider.Settings.ActionLocationSourceSettings);
+			MainActivity.Instance.StartActivity(intent);
+		}
+	}
+}

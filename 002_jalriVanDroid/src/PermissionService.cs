@@ -1,0 +1,132 @@
+using Android;
+using Android.Content;
+using Android.Content.PM;
+using Android.Database;
+using Android.Graphics;
+using Android.Media;
+using Android.OS;
+using Android.Provider;
+using Android.Widget;
+using jalriVan.Models;
+using Xamarin.Forms;
+using Android.Content.Res;
+using static Java.Util.Jar.Attributes;
+
+namespace jalriVan.Droid
+{
+	public class PermissionService : IPermissionService
+	{
+		/// <summary>
+		/// Before API 23, permissions are granted at install, so every check here returns true.
+		/// </summary>
+		public bool AllowedLocationPermission()
+		{
+			//	アクセス権限確認
+			if ((int)Build.VERSION.SdkInt >= 23)
+			{
+				Context context = MainActivity.Instance.ApplicationContext;
+				if (context.CheckSelfPermission(Manifest.Permission.AccessFineLocation) == Permission.Granted)
+				{
+					
+					return true;
+				}
+				
+			} else { return true; }
+			return false;
+		}
+
+		public bool AllowedPhonePermission()
+		{
+			if ((int)Build.VERSION.SdkInt >= 23)
+			{
+				Context context = MainActivity.Instance.ApplicationContext;
+				if (context.CheckSelfPermission(Manifest.Permission.CallPhone) == Permission.Granted)
+				{
+					return true;
+				}
+				
+			}
+			else { return true; }
+			return false;
+		}
+
+		public bool AllowedReadContactPermission()
+		{
+			if ((int)Build.VERSION.SdkInt >= 23)
+			{
+				Context context = MainActivity.Instance.ApplicationContext;
+				if (context.CheckSelfPermission(Manifest.Permission.ReadContacts) == Permission.Granted)
+				{
+					return true;
+				}
+				
+			}
+			else { return true; }
+			return false;
+		}
+
+		public bool AllowedReadCalendarsPermission()
+		{
+			if ((int)Build.VERSION.SdkInt >= 23)
+			{
+				Context context = MainActivity.Instance.ApplicationContext;
+				if (context.CheckSelfPermission(Manifest.Permission.ReadCalendar) == Permission.Granted)
+				{
+					return true;
+				}
+				
+			}
+			else { return true; }
+			return false;
+		}
+
+		public bool AllowedCameraPermission()
+		{
+			if ((int)Build.VERSION.SdkInt >= 23)
+			{
+				Context context = MainActivity.Instance.ApplicationContext;
+				if (context.CheckSelfPermission(Manifest.Permission.Camera) == Permission.Granted)
+				{
+					return true;
+				}
+				
+			}
+			else { return true; }
+			return false;
+		}
+
+		public bool AllowedReadPhotoLibraryPermission()
+		{
+			if ((int)Build.VERSION.SdkInt >= 23)
+			{
+				Context context = MainActivity.Instance.ApplicationContext;
+				if (context.CheckSelfPermission(Manifest.Permission.ReadExternalStorage) == Permission.Granted)
+				{
+					return true;
+				}
+				
+			}
+			else { return true; }
+			return false;
+		}
+
+		public bool AllowedWritePhotoLibraryPermission()
+		{
+			if ((int)Build.VERSION.SdkInt >= 23)
+			{
+				Context context = MainActivity.Instance.ApplicationContext;
+				if (context.CheckSelfPermission(Manifest.Permission.WriteExternalStorage) == Permission.Granted)
+				{
+					return true;
+				}
+				
+			}
+			else { return true; }
+				return false;
+		}
+	}
+
+
+
+
+}
