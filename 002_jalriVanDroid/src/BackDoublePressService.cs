@@ -5,6 +5,7 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 
+[assembly: Xamarin.Forms.Dependency(typeof(jalriVan.Droid.BackDoublePressService))]
 namespace jalriVan.Droid
 {
     /// <summary>

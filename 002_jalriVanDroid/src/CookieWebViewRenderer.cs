@@ -2,6 +2,7 @@ using Android.Content;
 using Xamarin.Forms.Platform.Android;
 using jalriVan.Models;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(jalriVan.Models.CookieWebView), typeof(jalriVan.Droid.CookieWebViewRenderer))]
 namespace jalriVan.Droid
 {
 	/// <summary>

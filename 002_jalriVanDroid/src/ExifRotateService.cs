@@ -7,6 +7,7 @@ using jalriVan.Droid;
 using Xamarin.Forms;
 using Java.IO;
 
+[assembly: Xamarin.Forms.Dependency(typeof(jalriVan.Droid.ExifRotateService))]
 namespace jalriVan.Droid
 {
 	/// <summary>

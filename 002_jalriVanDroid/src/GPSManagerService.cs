@@ -7,6 +7,7 @@ using jalriVan.Models;
 using jalriVan.Views;
 using Xamarin.Essentials;
 
+[assembly: Xamarin.Forms.Dependency(typeof(jalriVan.Droid.GPSManagerService))]
 namespace jalriVan.Droid
 {
 	/// <summary>

@@ -8,6 +8,7 @@ using jalriVan.Models;
 using Xamarin.Forms;
 using Android.Database;
 
+[assembly: Xamarin.Forms.Dependency(typeof(jalriVan.Droid.GetImageSizeService))]
 namespace jalriVan.Droid
 {
 	public class GetImageSizeService:IGetImageSizeService

@@ -90,11 +90,11 @@ namespace jalriVan.Droid
 
 				if (datastring.IndexOf("XXX_XXX") != -1)
 				{
-					ShareVariableBank.LaunchStatus = ShareVariableBank.LaunchStatusEnum.Direct;
+					ShareVariableBank.LaunchStatus = ShareVariableBank.LaunchStatusEnum.XXXLaunch;
 					AppUtils.SenderAutoSet(datastring);
 				} else if (datastring.IndexOf("YYY_YYY") != -1)
 				{
-					ShareVariableBank.LaunchStatus = ShareVariableBank.LaunchStatusEnum.PullScan;
+					ShareVariableBank.LaunchStatus = ShareVariableBank.LaunchStatusEnum.YYYLaunch;
 					ShareVariableBank.QRText = datastring;
 					App.Main.Navigation.PushModalAsync(new SenderAdd());
 				}

@@ -10,6 +10,7 @@ using Android.OS;
 using Android.Util;
 using Android.Widget;
 
+[assembly: Xamarin.Forms.Dependency(typeof(jalriVan.Droid.OpenSettingService))]
 namespace jalriVan.Droid
 {
 	public class OpenSettingService : IOpenSettings

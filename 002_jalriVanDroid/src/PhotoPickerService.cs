@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Android.Content;
 using jalriVan.Models;
 
+[assembly: Xamarin.Forms.Dependency(typeof(jalriVan.Droid.PhotoPickerService))]
 namespace jalriVan.Droid
 {
 	public class PhotoPickerService : IPhotoPickerService

@@ -8,7 +8,7 @@ namespace jalriVan.Data
 {
     public class ShareVariableBank
     {
-        public enum LaunchStatusEnum { Default, YYYLaunch, XXXLaunch }
+        public enum LaunchStatusEnum { Default, YYYLaunch, XXXLaunch, LaunchFinished }
 
         /// <summary>
         /// Static state lives for the whole process and is shared by every page.

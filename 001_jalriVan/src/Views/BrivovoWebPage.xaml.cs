@@ -4,7 +4,6 @@ using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using jalriVan.CommonMethods;
 using jalriVan.Data;
 using Xamarin.Essentials;
 using jalriVan.Models;

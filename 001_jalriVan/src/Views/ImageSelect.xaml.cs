@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 using jalriVan.Models;
 using jalriVan.Data;
 using jalriVan.Controller;
