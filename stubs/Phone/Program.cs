@@ -21,8 +21,8 @@ namespace Phone
     static class Program
     {
         const int WaitForTarget = 10000;
-        const int QuietAfterTouch = 500;
-        const int QuietAtEnd = 2000;
+        const int QuietAfterTouch = 300;
+        const int QuietAtEnd = 1000;
         const int LongestWait = 30000;
 
         static string lastScreen;

@@ -172,7 +172,7 @@ namespace jalriVan.Views
                 {
                     // The split order is URL, user ID, password, volume, name. Any result with one
                     // to four elements throws IndexOutOfRangeException here.
-                    SenderName.Text = SplitedQRText[4];
+                    SenderName.Text = System.Web.HttpUtility.UrlDecode(SplitedQRText[4]);
                     // Drops everything before "http". If the first element has no "http", IndexOf
                     // returns -1 and Substring throws.
                     URL.Text = SplitedQRText[0].Substring(SplitedQRText[0].IndexOf("http"));
