@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using jalriVan.Data;
 using Xunit;
 
@@ -20,7 +21,7 @@ namespace jalriVan.Tests
         }
 
         [Fact]
-        public void AQrCodeFillsTheSendersFields()
+        public async Task AQrCodeFillsTheSendersFields()
         {
             var phone = new Phone();
             string filled = Pictures.Qr(phone.Data, "filled.png", Filled);
@@ -33,7 +34,7 @@ namespace jalriVan.Tests
             Assert.Contains("alert エラー\n  QRコードの情報が読み取れませんでした", phone.Output);
             Assert.Contains("page: SenderAdd\nlabel 送信先情報の追加\nbutton QRコードから読み取り\nlabel 送信先名\n" + Fields, phone.After("wait 本社"));
             Assert.Contains("entry 送信先名: 支社", phone.After("wait 支社"));
-            var saved = new SenderDatabase(Path.Combine(phone.Data, "Senders.db3")).GetSendersAsync().Result.Single();
+            var saved = (await new SenderDatabase(Path.Combine(phone.Data, "Senders.db3")).GetSendersAsync()).Single();
             Assert.Equal("支社 http://127.0.0.1:8080/eb/a_CM.html u1 p1 54321", $"{saved.SenderName} {saved.URL} {saved.UserID} {saved.Password} {saved.VolumeName}");
         }
 

@@ -30,19 +30,19 @@ namespace jalriVan.Tests
         }
 
         [Fact]
-        public void SenderDatabaseInsertsIdZeroAndUpdatesAnyOtherId()
+        public async Task SenderDatabaseInsertsIdZeroAndUpdatesAnyOtherId()
         {
             var database = new SenderDatabase(Path.Combine(Phone.NewFolder(), "Senders.db3"));
             var sender = Valid();
-            database.SaveSenderAsync(sender).Wait();
+            await database.SaveSenderAsync(sender);
             Assert.NotEqual(0, sender.Id);
             sender.SenderName = "支社";
-            database.SaveSenderAsync(sender).Wait();
-            database.SaveSenderAsync(Valid()).Wait();
-            var saved = database.GetSendersAsync().Result;
+            await database.SaveSenderAsync(sender);
+            await database.SaveSenderAsync(Valid());
+            var saved = await database.GetSendersAsync();
             Assert.Equal(new[] { "支社", "本社" }, saved.Select(s => s.SenderName));
-            Assert.Equal(1, database.SaveSenderAsync(new Sender { Id = sender.Id, SenderName = "営業所" }).Result);
-            Assert.Equal("営業所", database.GetSenderAsync(sender.Id).Result.SenderName);
+            Assert.Equal(1, await database.SaveSenderAsync(new Sender { Id = sender.Id, SenderName = "営業所" }));
+            Assert.Equal("営業所", (await database.GetSenderAsync(sender.Id)).SenderName);
         }
 
         [Theory]

@@ -72,12 +72,13 @@ namespace Phone
 
         static void Dialog(Android.App.Dialog dialog, bool top, List<Item> items)
         {
-            string kind = dialog is ProgressDialog ? "loading" : "alert";
-            items.Add(new Item { Line = kind + " " + (dialog.Title ?? (dialog is ProgressDialog ? dialog.Message : "")) });
-            if (dialog.Message != null && !(dialog is ProgressDialog))
+            if (dialog is ProgressDialog)
             {
-                items.AddRange(dialog.Message.Split('\n').Where(l => l.Length > 0).Select(l => new Item { Line = "  " + l }));
+                items.Add(new Item { Line = "loading " + dialog.Message });
+                return;
             }
+            items.Add(new Item { Line = "alert " + dialog.Title });
+            items.AddRange((dialog.Message ?? "").Split('\n').Where(l => l.Length > 0).Select(l => new Item { Line = "  " + l }));
             foreach (var button in dialog.Buttons)
             {
                 items.Add(new Item
@@ -112,7 +113,6 @@ namespace Phone
             items.Add(new Item { Line = "page: " + (string.IsNullOrEmpty(page.Title) ? page.GetType().Name : page.Title) });
             string label = null;
             Walk(page, items, ref label);
-            items.RemoveAll(item => item.Line == null && item.Tap == null);
         }
 
         static void Walk(Element element, List<Item> items, ref string label)
