@@ -11,7 +11,7 @@ using System.Threading;
 using SkiaSharp;
 using Xunit;
 
-[assembly: CollectionBehavior(MaxParallelThreads = 4)]
+[assembly: CollectionBehavior(MaxParallelThreads = 2)]
 
 namespace jalriVan.Tests
 {
