@@ -84,10 +84,7 @@ namespace jalriVan.Tests
 
         public DocumentServer(string user = "u1", string password = "p1", string volume = "12345")
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = FreePort();
             server = Phone.Start(Phone.Program("Server"), "--port", Port.ToString(), "--folder", "eb", "--user", user, "--password", password, "--volume", volume);
             server.OutputDataReceived += (sender, e) => { lock (log) log.AppendLine(e.Data); };
             server.BeginOutputReadLine();
@@ -105,6 +102,16 @@ namespace jalriVan.Tests
         }
 
         public int Port { get; }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         public string Url => $"http://127.0.0.1:{Port}/eb/a_CM.html";
 
         /// <summary>What the server registered, a line each.</summary>

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -62,10 +61,7 @@ namespace jalriVan.Tests
 
         static async Task<(Dictionary<string, string> Answer, string Posted)> Upload(int status, string reply, Xamarin.Essentials.Location location = null)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = DocumentServer.FreePort();
             var server = new HttpListener();
             server.Prefixes.Add($"http://127.0.0.1:{port}/");
             server.Start();

@@ -67,9 +67,7 @@ namespace Android.Webkit
 
         public void LoadUrl(string url)
         {
-            history.RemoveRange(index + 1, history.Count - index - 1);
-            history.Add(url);
-            index = history.Count - 1;
+            Push(url);
             Load(url);
         }
 
@@ -101,12 +99,18 @@ namespace Android.Webkit
         /// <summary>Shows markup given by the app, under the base URL.</summary>
         public void LoadDataWithBaseURL(string baseUrl, string data, string mimeType, string encoding, string historyUrl)
         {
-            history.RemoveRange(index + 1, history.Count - index - 1);
-            history.Add(baseUrl);
-            index = history.Count - 1;
+            Push(baseUrl);
             Url = baseUrl;
             Read(data);
             client.OnPageFinished(this, baseUrl);
+        }
+
+        /// <summary>A new page drops the pages ahead of the current one and becomes the current one.</summary>
+        void Push(string url)
+        {
+            history.RemoveRange(index + 1, history.Count - index - 1);
+            history.Add(url);
+            index = history.Count - 1;
         }
 
         async void Load(string url)
