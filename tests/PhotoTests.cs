@@ -26,12 +26,25 @@ namespace jalriVan.Tests
             var phone = new Phone();
             string a = Pictures.Jpeg(phone.Data, "a.jpg", 1200, 900);
             string b = Pictures.Jpeg(phone.Data, "b.jpg", 3000, 2000, 8);
-            phone.Run($"tap 送信画像選択\ngallery {a} {b}\ntap ライブラリ呼出\nwait chooser\npick a.jpg b.jpg\nwait 送信対象 2件\ntap ライブラリ呼出\ntap b.jpg\nwait 送信対象 3件\n");
-            Assert.Contains("chooser Select Picture\nphoto a.jpg\nphoto b.jpg", phone.Output);
-            Assert.Equal(3, phone.Screen.Split('\n').Count(line => line.StartsWith("image Edited_")));
+            // Files in the storage's Download folder come with no path and are copied first.
+            string download = Directory.CreateDirectory(Path.Combine(phone.Data, "sdcard", "Download")).FullName;
+            string broken = Path.Combine(download, "broken.jpg");
+            File.WriteAllText(broken, "not a picture");
+            string c = Pictures.Jpeg(download, "c.jpg", 300, 200);
+            phone.Run($"tap 送信画像選択\ngallery {b} {a}\ntap ライブラリ呼出\nwait chooser\npick a.jpg b.jpg\nwait 送信対象 2件\ntap ライブラリ呼出\ntap b.jpg\nwait 送信対象 3件\n"
+                + $"gallery {broken} {c}\ntap ライブラリ呼出\npick broken.jpg c.jpg\nwait 送信対象 4件\n");
+            Assert.Contains("chooser Select Picture\nphoto b.jpg\nphoto a.jpg", phone.Output);
+            // Listed in the order picked, the big one first.
+            Assert.Equal(new[] { "200x133", "200x150", "133x200" }, ListedSizes(phone.After("wait 送信対象 3件")));
+            Assert.Equal(new[] { "200x133", "200x150", "133x200", "200x133" }, ListedSizes(phone.Screen));
+            Assert.Contains("toast 選択されたファイルは利用可能ではありません", phone.Screen);
             // Several picked come as they are; one picked is straightened by its EXIF first.
-            Assert.Equal(new[] { "1200x900", "133x200", "1600x2400", "2000x3000", "200x133", "200x150", "2400x1600" }, Sizes(phone).Split(' ').OrderBy(s => s, System.StringComparer.Ordinal));
+            Assert.Equal(new[] { "1200x900", "133x200", "1600x2400", "2000x3000", "200x133", "200x133", "200x150", "2400x1600", "300x200", "300x200" },
+                Sizes(phone).Split(' ').OrderBy(s => s, System.StringComparer.Ordinal));
         }
+
+        static string[] ListedSizes(string screen) =>
+            screen.Split('\n').Where(line => line.StartsWith("image Edited_")).Select(line => line.Split(' ')[2]).ToArray();
 
         [Fact]
         public void ImagesOver2400PixelsAreShrunkAndOthersKeptAtTheirSize()
@@ -80,6 +93,18 @@ namespace jalriVan.Tests
             // 16:9 on the 320x475 picture: full width, 180 high, centred below the 56 above it.
             Assert.Contains("image areacircle.png [drag] at 0,204\nimage areacircle.png [drag] at 320,204\nimage areacircle.png [drag] at 0,384\nimage areacircle.png [drag] at 320,384", phone.After("tap 16:9"));
             Assert.Contains("image Edited_4.jpg 1238x1838 [tap]", phone.Screen);
+
+            phone = new Phone();
+            photo = Pictures.Jpeg(phone.Data, "camera.jpg", 4000, 3000);
+            // A turn that can't be saved (a folder stands where it goes) leaves the photo as it was.
+            Directory.CreateDirectory(Path.Combine(phone.Data, "Edited_4.jpg"));
+            phone.Run($"tap 送信画像選択\ncamera {photo}\ntap 撮影\ntap Edited_3.jpg\ntap rotateright.png\ntap 完了\nwait 送信画像選択\n"
+                + "tap Edited_3.jpg\ndrag areacircle.png #1 100 100\ntap setratio.png\ntap 16:9\ndrag area 0 10\ntap 完了\nwait Edited_5.jpg\n");
+            Assert.Contains("image Edited_3.jpg 200x150 [tap]", phone.After("wait 送信画像選択"));
+            // The corner dragged by 100,100 on the 320x240 picture keeps 1650x1050 of the 2400x1800
+            // photo; the 16:9 frame moved down within it keeps its whole width.
+            Assert.Contains("area [drag] at 20,98 320x180", phone.After("drag area"));
+            Assert.Contains("image Edited_5.jpg 1650x929 [tap]", phone.Screen);
         }
 
         [Fact]

@@ -27,8 +27,14 @@ namespace jalriVan.Tests
             string filled = Pictures.Qr(phone.Data, "filled.png", Filled);
             string other = Pictures.Qr(phone.Data, "other.png", Filled.Replace("12345", "54321").Replace("%E6%9C%AC%E7%A4%BE", "%E6%94%AF%E7%A4%BE"));
             string plain = Pictures.Qr(phone.Data, "plain.png", "hello");
-            phone.Run($"tap 追加\ntap QRコードから読み取り\nwait QRコード読み取り\ntap 終了\ncamera {plain}\ntap QRコードから読み取り\nwait QRコードの情報が読み取れませんでした\ntap OK\n"
-                + $"camera {filled}\ntap QRコードから読み取り\nwait 本社\ntap 保存\ntap 本社\ntap 編集\ncamera {other}\ntap QRコードから読み取り\nwait 支社\ntap 保存\ntap OK\n");
+            // Codes with too few fields, or with no URL, are not read.
+            string few = Pictures.Qr(phone.Data, "few.png", Filled.Substring(0, Filled.IndexOf("YYY_YYY12345")));
+            string noUrl = Pictures.Qr(phone.Data, "nourl.png", Filled.Replace("http://", ""));
+            string refused = "tap QRコードから読み取り\nwait QRコードの情報が読み取れませんでした\ntap OK\n";
+            phone.Run($"tap 追加\ntap QRコードから読み取り\nwait QRコード読み取り\ntap 終了\ncamera {plain}\n{refused}camera {few}\n{refused}"
+                + $"camera {filled}\ntap QRコードから読み取り\nwait 本社\ntap 保存\ntap 本社\ntap 編集\ncamera {few}\n{refused}camera {noUrl}\n{refused}"
+                + $"camera {other}\ntap QRコードから読み取り\nwait 支社\ntap 保存\ntap OK\n");
+            Assert.DoesNotContain("(not on the screen", phone.Output);
             Assert.Contains("page: SenderAdd\n", phone.After("tap 終了"));
             Assert.Contains("entry 送信先名: (未入力)", phone.After("tap 終了"));
             Assert.Contains("alert エラー\n  QRコードの情報が読み取れませんでした", phone.Output);
@@ -43,7 +49,10 @@ namespace jalriVan.Tests
         {
             var phone = new Phone();
             string code = Pictures.Qr(phone.Data, "auto.png", AutoSet);
-            phone.Run($"camera {code}\ntap 追加\ntap QRコードから読み取り\nwait 送信先自動設定\n");
+            string few = Pictures.Qr(phone.Data, "few.png", AutoSet.Substring(0, AutoSet.IndexOf("XXX_XXX12345")));
+            phone.Run($"camera {few}\ntap 追加\ntap QRコードから読み取り\nwait page: 送信先選択\ncamera {code}\ntap 追加\ntap QRコードから読み取り\nwait 送信先自動設定\n");
+            // A code with too few fields sets nothing.
+            Assert.Contains("tabs: [送信先選択] | 送信画像選択 | 選択画像削除\n", phone.After("wait page: 送信先選択"));
             AssertAutoSet(phone.Screen);
         }
 

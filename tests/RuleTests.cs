@@ -130,6 +130,15 @@ namespace jalriVan.Tests
         }
 
         [Fact]
+        public async Task RequestPermissionServiceAnswersWhatTheUserChose()
+        {
+            AndroidStub.World.Declared = new HashSet<string> { Android.Manifest.Permission.Camera };
+            new System.Threading.Thread(AndroidStub.World.Looper.Run) { IsBackground = true }.Start();
+            MainActivity.Instance = new MainActivity();
+            Assert.True(await new RequestPermissionService().RequestCameraPermission());
+        }
+
+        [Fact]
         public void CookieWebViewClientReportsCookiesAndWhereTheHistoryStands()
         {
             var element = new CookieWebView();
@@ -146,9 +155,11 @@ namespace jalriVan.Tests
             Assert.Empty(navigated);
 
             Android.Webkit.CookieManager.Instance.SetCookie("http://127.0.0.1:9/eb/", "JSESSIONID=abc; path=/eb");
+            Android.Webkit.CookieManager.Instance.SetCookie("http://127.0.0.1:9/eb/", "view=a=b; path=/eb");
             client.OnPageFinished(view, "http://127.0.0.1:9/eb/DispSearch.do");
             Assert.Equal("http://127.0.0.1:9/eb/DispSearch.do", navigated.Single().Url);
             Assert.Equal("abc", element.Cookies["JSESSIONID"].Value);
+            Assert.Equal("a=b", element.Cookies["view"].Value);
             Assert.True(ShareVariableBank.CanGoBack);
             Assert.False(ShareVariableBank.CanGoForward);
 

@@ -1,3 +1,4 @@
+using System;
 using Android.App;
 using Android.Content;
 using Android.OS;
@@ -10,18 +11,21 @@ namespace jalriVan.Droid
 {
     /// <summary>
     /// Android side of the double back press exit: the first press shows a short toast, and a
-    /// second press while it is still on screen acts.
+    /// second press within its two seconds on screen acts. A text toast has no view to ask from
+    /// Android 11 on, so the time of the first press is kept.
     /// </summary>
     public class BackDoublePressService:Models.IBackDoublePressService
     {
         Toast mToast;
+        DateTime mToastShownAt;
 
         public void BackButtonTapped()
         {
-            if (mToast == null || !mToast.View.IsShown)
+            if (mToast == null || DateTime.Now - mToastShownAt > TimeSpan.FromSeconds(2))
             {
                 mToast = Toast.MakeText(MainActivity.Instance, "もう一度押すと終了します", ToastLength.Short);
                 mToast.Show();
+                mToastShownAt = DateTime.Now;
             }
             else
             {

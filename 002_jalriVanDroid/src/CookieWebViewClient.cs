@@ -49,13 +49,13 @@ namespace jalriVan.Droid
 			}
 			var sysCookies = new CookieCollection();
 
-			//Cookieの解析　：を&で分割してkey、値のペアを取得
-			var cookies = cookie.Split('&');
-			// Each field must contain '=' or pair[1] throws. A value that itself contains '=' is
-			// cut at its first '='.
+			//Cookieの解析　：を;で分割してkey、値のペアを取得
+			var cookies = cookie.Split(';');
+			// Android joins the cookies with "; ". Only the first '=' splits a field, and a field
+			// without '=' is a cookie with an empty value.
 			foreach (var cookeField in cookies)
 			{
-				var pair = cookeField.Split('=');
+				var pair = cookeField.Trim().Split(new[] { '=' }, 2);
 
 				// Anything from the first ':' in the name onward is dropped, so "a:b=1" becomes
 				// the name "a" with value "1".
@@ -63,7 +63,7 @@ namespace jalriVan.Droid
 				{
 					pair[0] = pair[0].Substring(0, pair[0].IndexOf(":"));
 				}
-				sysCookies.Add(new System.Net.Cookie { Name = pair[0], Value = pair[1] });
+				sysCookies.Add(new System.Net.Cookie { Name = pair[0], Value = pair.Length > 1 ? pair[1] : "" });
 			}
 
 			WebBackForwardList history = view.CopyBackForwardList();

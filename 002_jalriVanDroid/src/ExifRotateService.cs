@@ -90,11 +90,10 @@ namespace jalriVan.Droid
 				// The output always goes to a new local path, never over the source file.
 				string imageUrl = AppUtils.GetImagePathLocalArea(true);
 				try {
-					Stream stream = new FileStream(imageUrl, FileMode.Create, FileAccess.Write);
-
-					Bitmap.Compress(Bitmap.CompressFormat.Jpeg, 100, stream);
-
-					stream.Close();
+					using (Stream stream = new FileStream(imageUrl, FileMode.Create, FileAccess.Write))
+					{
+						Bitmap.Compress(Bitmap.CompressFormat.Jpeg, 100, stream);
+					}
 					Bitmap.Dispose();
 				} catch (Java.IO.FileNotFoundException)
 				{
@@ -123,9 +122,9 @@ namespace jalriVan.Droid
 		public static string ExifRotationFromLibrary(Android.Net.Uri uri,string FilePath)
 		{
 			var context = Android.App.Application.Context;
-			// This stream is closed only on the success path below.
 			var stream = context.ContentResolver.OpenInputStream(uri);
 			var Bitmap = BitmapFactory.DecodeStream(stream);
+			stream.Close();
 
 			try
 			{
@@ -189,11 +188,10 @@ namespace jalriVan.Droid
 				string imageUrl = AppUtils.GetImagePathLocalArea(true);
 				try
 				{
-					Stream stream2 = new FileStream(imageUrl, FileMode.Create, FileAccess.Write);
-
-					Bitmap.Compress(Bitmap.CompressFormat.Jpeg, 100, stream2);
-
-					stream2.Close();
+					using (Stream stream2 = new FileStream(imageUrl, FileMode.Create, FileAccess.Write))
+					{
+						Bitmap.Compress(Bitmap.CompressFormat.Jpeg, 100, stream2);
+					}
 					Bitmap.Dispose();
 				}
 				catch (Java.IO.FileNotFoundException)
@@ -204,8 +202,6 @@ namespace jalriVan.Droid
 				{
 					System.Console.WriteLine("IOEXCEPTION");
 				}
-
-				stream.Close();
 
 				return imageUrl;
 

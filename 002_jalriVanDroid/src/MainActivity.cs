@@ -105,6 +105,11 @@ namespace jalriVan.Droid
 		{
 			Xamarin.Essentials.Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
 			PermissionsImplementation.Current.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+			// RequestPermissionService's camera request, sent with the code (int)Permission.Granted.
+			if (requestCode == (int)Android.Content.PM.Permission.Granted)
+			{
+				PermissionRequestTaskCompletionSource?.TrySetResult(grantResults.Length > 0 && grantResults[0] == Android.Content.PM.Permission.Granted);
+			}
 		}
 
 		public override bool DispatchTouchEvent(MotionEvent ev)
@@ -139,9 +144,13 @@ namespace jalriVan.Droid
 						{
 							path = GetPathIFNull(uri1);
 						}
-						path =  ExifRotateService.ExifRotationFromLibrary(uri1, path);
+						// An empty path is a file that could not be used; the user has been told.
+						if (path != "")
+						{
+							path =  ExifRotateService.ExifRotationFromLibrary(uri1, path);
 
-						uris.Add(new System.Uri(path));
+							uris.Add(new System.Uri(path));
+						}
 					}
 					else
 					{
@@ -153,7 +162,10 @@ namespace jalriVan.Droid
 							{
 								path2 = GetPathIFNull(uri);
 							}
-							uris.Add(new System.Uri(path2));
+							if (path2 != "")
+							{
+								uris.Add(new System.Uri(path2));
+							}
 						}
 					}
 					// SetResult throws if this source has already completed, so a fresh one must
@@ -255,11 +267,14 @@ namespace jalriVan.Droid
 			var returnCursor = Application.ContentResolver.Query(returnUri, null, null, null, null);
 			//move to the first row in the Cursor
 			returnCursor.MoveToFirst();
+			returnCursor.Close();
 			Bitmap bitmap = null;
 			try
 			{
-				var inputStream = Application.ContentResolver.OpenInputStream(returnUri);
-				bitmap = BitmapFactory.DecodeStream(inputStream);
+				using (var inputStream = Application.ContentResolver.OpenInputStream(returnUri))
+				{
+					bitmap = BitmapFactory.DecodeStream(inputStream);
+				}
 			}
 			catch (System.IO.FileNotFoundException ex)
 			{

@@ -10,17 +10,14 @@ namespace jalriVan.Droid
 	class RequestPermissionService : IRequestPermissionService
 	{
 		/// <summary>
-		/// Requesting does not wait for the user. The result is the grant state right after the
-		/// request, usually the state before the dialog.
+		/// The result is the user's answer, which MainActivity.OnRequestPermissionsResult sets.
 		/// </summary>
 		public Task<bool> RequestCameraPermission()
 		{
+			MainActivity.Instance.PermissionRequestTaskCompletionSource = new TaskCompletionSource<bool>();
 			// The request code passed is the numeric value of Permission.Granted.
 			ActivityCompat.RequestPermissions(MainActivity.Instance, new[] { Android.Manifest.Permission.Camera }, (int)Permission.Granted);
 
-			var r = new PermissionService().AllowedCameraPermission();
-			MainActivity.Instance.PermissionRequestTaskCompletionSource = new TaskCompletionSource<bool>();
-			MainActivity.Instance.PermissionRequestTaskCompletionSource.SetResult(r);
 			return MainActivity.Instance.PermissionRequestTaskCompletionSource.Task;
 		}
 	}

@@ -99,9 +99,11 @@ namespace Android.Content
         }
     }
 
-    /// <summary>Serves content URIs from the phone's media store and plain file URIs.</summary>
+    /// <summary>Serves content URIs from the phone's media store and Downloads, and plain file URIs.</summary>
     public class ContentResolver
     {
+        internal const string Downloads = "com.android.providers.downloads.documents";
+
         static readonly string[] MediaColumns = { "_id", "_data", "mime_type", "_display_name" };
 
         public ICursor Query(Android.Net.Uri uri, string[] projection, string selection, string[] selectionArgs, string sortOrder)
@@ -135,7 +137,7 @@ namespace Android.Content
 
         static int MediaId(Android.Net.Uri uri, string selection, string[] selectionArgs)
         {
-            if (uri.Scheme != "content" || uri.Authority != "media")
+            if (uri.Scheme != "content" || (uri.Authority != "media" && uri.Authority != Downloads))
             {
                 return 0;
             }

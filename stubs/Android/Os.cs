@@ -59,18 +59,6 @@ namespace Android.Util
 
 namespace Android.Views
 {
-    public class View
-    {
-        readonly Func<bool> isShown;
-
-        public View(Func<bool> isShown)
-        {
-            this.isShown = isShown;
-        }
-
-        public bool IsShown => isShown();
-    }
-
     public sealed class MotionEvent
     {
         public MotionEvent(int pointerCount)
@@ -96,14 +84,9 @@ namespace Android.Widget
 
         public string Text { get; private set; }
 
-        /// <summary>Shown while this toast is the phone's toast and its time has not run out.</summary>
-        public Android.Views.View View { get; private set; }
-
         public static Toast MakeText(Android.Content.Context context, string text, ToastLength duration)
         {
-            var toast = new Toast { Text = text, duration = TimeSpan.FromSeconds(duration == ToastLength.Short ? 2 : 3.5) };
-            toast.View = new Android.Views.View(() => World.Toast == toast && DateTime.Now < World.ToastUntil);
-            return toast;
+            return new Toast { Text = text, duration = TimeSpan.FromSeconds(duration == ToastLength.Short ? 2 : 3.5) };
         }
 
         public void Show()

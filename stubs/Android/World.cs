@@ -126,14 +126,18 @@ namespace AndroidStub
             top.Caller.PerformResume();
         }
 
-        /// <summary>The gallery hands over what the user picked, as content URIs of the media store.</summary>
+        /// <summary>
+        /// The gallery hands over what the user picked, as content URIs of the media store; a file in
+        /// the storage's Download folder comes from the Downloads provider, as a document with no path.
+        /// </summary>
         public static void Pick(IList<string> files)
         {
             var uris = new List<Android.Net.Uri>();
             foreach (var file in files)
             {
                 Media.Add(Path.GetFullPath(file));
-                uris.Add(Android.Net.Uri.Parse("content://media/external/images/media/" + Media.Count));
+                bool download = Path.GetDirectoryName(Media[Media.Count - 1]) == Path.Combine(Path.GetFullPath(StorageRoot), "Download");
+                uris.Add(Android.Net.Uri.Parse((download ? "content://" + ContentResolver.Downloads + "/document/" : "content://media/external/images/media/") + Media.Count));
             }
             var data = new Intent();
             if (uris.Count == 1)

@@ -248,7 +248,7 @@ namespace Phone
             OnMain(() => Touch(() => pans.ForEach(pan => pan.SendPanStarted(view, 1))));
             Settle(100);
             OnMain(() => Touch(() => pans.ForEach(pan => pan.SendPan(view, dx, dy, 1))));
-            Settle(100);
+            Settle(QuietAfterTouch);
             OnMain(() => Touch(() => pans.ForEach(pan => pan.SendPanCompleted(view, 1))));
         }
 

@@ -147,6 +147,10 @@ namespace Phone
                 case WebView web:
                     Web(web, items);
                     return;
+                case Layout area when area.GestureRecognizers.OfType<PanGestureRecognizer>().Any():
+                    var bounds = OnScreen(area);
+                    items.Add(new Item { Line = string.Format("area [drag] at {0:0},{1:0} {2:0}x{3:0}", bounds.X, bounds.Y, bounds.Width, bounds.Height), Names = { "area" }, Pan = area });
+                    break;
             }
             foreach (var child in ((IElementController)element).LogicalChildren)
             {
@@ -188,12 +192,7 @@ namespace Phone
                     size = codec == null ? "" : " " + codec.Info.Width + "x" + codec.Info.Height;
                 }
             }
-            var where = image.Bounds;
-            for (var e = image.Parent as VisualElement; e != null; e = e.Parent as VisualElement)
-            {
-                where.X += e.X;
-                where.Y += e.Y;
-            }
+            var where = OnScreen(image);
             items.Add(new Item
             {
                 Line = "image " + name + size + (tap != null ? " [tap]" : "") + (pan ? string.Format(" [drag] at {0:0},{1:0}", where.X, where.Y) : ""),
@@ -202,6 +201,17 @@ namespace Phone
                 Tap = tap == null ? (Action)null : () => tap.SendTapped(image),
                 Pan = pan ? image : null,
             });
+        }
+
+        static Rectangle OnScreen(View view)
+        {
+            var where = view.Bounds;
+            for (var e = view.Parent as VisualElement; e != null; e = e.Parent as VisualElement)
+            {
+                where.X += e.X;
+                where.Y += e.Y;
+            }
+            return where;
         }
 
         static void Rows(ListView list, List<Item> items)

@@ -168,6 +168,12 @@ namespace jalriVan.Models
             string[] separator = { "XXX_XXX" };
             string[] QRCodeContents = QRText.Split(separator, StringSplitOptions.None);
 
+            // A code without the five fields or the URL sets nothing.
+            if (QRCodeContents.Length < 5 || QRCodeContents[0].IndexOf("http") == -1)
+            {
+                return;
+            }
+
             var sender = new Sender
             {
                 SenderName = "送信先自動設定",

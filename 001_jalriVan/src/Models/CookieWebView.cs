@@ -35,11 +35,11 @@ namespace jalriVan.Models
         public virtual void OnNavigated(CookieNavigatedEventArgs args)
         {
             var Navigated = this.Navigated;
+            Cookies = args.Cookies;
             if (Navigated != null)
             {
 
                 Navigated(this, args);
-                Cookies = args.Cookies;
             }
         }
 

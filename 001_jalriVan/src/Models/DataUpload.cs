@@ -63,8 +63,8 @@ namespace jalriVan.Models
 
         	if (location != null)
         	{
-                string latStr = location.Latitude.ToString();
-            	string lonStr = location.Longitude.ToString();
+                string latStr = location.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            	string lonStr = location.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
         		multipartContent.Add(new StringContent(latStr), "geolat");//現在地
         		multipartContent.Add(new StringContent(lonStr), "geolong");//現在地
             }
@@ -95,7 +95,6 @@ namespace jalriVan.Models
 
                 response.EnsureSuccessStatusCode();
 
-                httpClient.Dispose();     
                 //送信する(ここまで)
             }
             catch (TaskCanceledException time)
@@ -122,6 +121,10 @@ namespace jalriVan.Models
                 {
                     resultTable["message"] = "送信できませんでした。（" + errorCode + "）";
                 }
+            }
+            finally
+            {
+                httpClient.Dispose();
             }
 
     		return resultTable;

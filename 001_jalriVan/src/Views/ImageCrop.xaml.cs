@@ -274,6 +274,7 @@ namespace jalriVan.Views
 				}
 				ImageSelect.IsTabMoved = true;
 				Instance = null;
+				Destroy();
 				await Navigation.PopModalAsync();
 			};
 			finishLabel.GestureRecognizers.Add(tgrFinish);
@@ -529,6 +530,7 @@ namespace jalriVan.Views
 		{
 			// Degree is normalized to 0, 90, 180 or 270. Turning left from 0 gives −90 + 360 =
 			// 270.
+			var previousDegree = Degree;
 			if (IsToLeft) { Degree -= 90; }
 			else { Degree += 90; }
 			if (Degree < 0) { Degree += 360; }
@@ -540,6 +542,7 @@ namespace jalriVan.Views
 				// total rotation, so repeated rotations do not stack JPEG re-encoding.
 				var stream = new FileStream(OriginalImagePath, FileMode.Open, FileAccess.Read);
 				var bytes = AppUtils.GetByteArrayFromStream(stream);
+				stream.Close();
 				IEditableImage cropImage = await CrossImageEdit.Current.CreateImageAsync(bytes);
 
 				byte[] editedByte;
@@ -566,16 +569,18 @@ namespace jalriVan.Views
 						editedByte = cropImage.Crop((int)CurrentImagePoint.X, (int)CurrentImagePoint.Y, (int)CurrentImageSize.Width, (int)CurrentImageSize.Height).ToJpeg();
 					}
 				}
-				var fs = new FileStream(ImageSavePath, FileMode.Create, FileAccess.Write);
-				fs.Write(editedByte, 0, editedByte.Length);
-				stream.Close();
-				fs.Close();
+				using (var fs = new FileStream(ImageSavePath, FileMode.Create, FileAccess.Write))
+				{
+					fs.Write(editedByte, 0, editedByte.Length);
+				}
 
 			}
 			catch (Exception)
 			{
+				// Nothing new was written, so the shown image and its angle stay as they were.
+				Degree = previousDegree;
+				return;
 			}
-			// Runs even when editing threw. In that case ImageSavePath may not hold a new file.
 			ImageUpdate();
 
 		}
@@ -784,19 +789,20 @@ namespace jalriVan.Views
 			// A width that is zero, negative or larger than the region falls back to the remaining
 			// width. On the final crop it also falls back when the crop would run past the right
 			// edge.
-			if ((cropW > CurrentImageSize.Width || (isFinish && cropW + cropX > CurrentImageSize.Width)) || cropW <= 0)
+			if ((cropW > CurrentImageSize.Width || (isFinish && cropW + cropX - CurrentImagePoint.X > CurrentImageSize.Width)) || cropW <= 0)
 			{
-				cropW = (int)(CurrentImageSize.Width - cropX);
+				cropW = (int)(CurrentImageSize.Width - (cropX - CurrentImagePoint.X));
 			}
 			var cropH = (int)Math.Ceiling(CropRect.Height * CurrentImageSize.Height);
-			if ((cropH > CurrentImageSize.Height || (isFinish && cropH + cropY > CurrentImageSize.Height)) || cropH <= 0)
+			if ((cropH > CurrentImageSize.Height || (isFinish && cropH + cropY - CurrentImagePoint.Y > CurrentImageSize.Height)) || cropH <= 0)
 			{
-				cropH = (int)(CurrentImageSize.Height - cropY);
+				cropH = (int)(CurrentImageSize.Height - (cropY - CurrentImagePoint.Y));
 			}
 
 			try
 			{
 				var bytes = AppUtils.GetByteArrayFromStream(stream);
+				stream.Close();
 				IEditableImage cropImage = await CrossImageEdit.Current.CreateImageAsync(bytes);
 				byte[] editedBytes;
 				// The crop is always applied to the unrotated original, and the total rotation is
@@ -811,9 +817,10 @@ namespace jalriVan.Views
 					editedBytes = cropImage.Crop(cropX, cropY, cropW, cropH).ToJpeg();
 				}
 
-				var file = new FileStream(ImageSavePath, FileMode.Create, FileAccess.Write);
-				file.Write(editedBytes, 0, editedBytes.Length);
-				file.Dispose();
+				using (var file = new FileStream(ImageSavePath, FileMode.Create, FileAccess.Write))
+				{
+					file.Write(editedBytes, 0, editedBytes.Length);
+				}
 
 			}
 			catch (Exception)
@@ -826,7 +833,6 @@ namespace jalriVan.Views
 			CurrentImagePoint.Y += cropY - CurrentImagePoint.Y;
 			CurrentImageSize.Width = cropW;
 			CurrentImageSize.Height = cropH;
-			stream.Close();
 
 			return true;
 		}

@@ -274,9 +274,6 @@ namespace jalriVan.Views
             }
 
             Task<List<Uri>> GetUri = DependencyService.Get<IPhotoPickerService>().GetImagePathAsync();
-            // The buttons are unlocked as soon as the picker starts, not after it returns.
-            // Selection can therefore overlap with another shoot or pick.
-            CallButtonsSetEnable(true);
             var UriList = await GetUri;
 
             if (UriList == null)
@@ -285,17 +282,16 @@ namespace jalriVan.Views
                 return;
             }
 
-            // List.ForEach does not await an async lambda, so each ImageSet runs fire-and-forget.
-            // The buttons are re-enabled below before the images have been added, and images can
-            // land in SelectedImages in any order.
-            UriList.ForEach(async path => {
+            // Each image is added in the order picked, and the buttons stay locked until all are.
+            foreach (var path in UriList)
+            {
                 if (path != null)
                 {
                     string ImagePath = path.LocalPath;
                     await ImageSet(ImagePath);          // 画像の縦サイズをもとに画像をリサイズして、サムネイルの用意もする。
                     ImagesCountUpdate();
                 }
-            });
+            }
 
             CallButtonsSetEnable(true);
         }
@@ -387,6 +383,7 @@ namespace jalriVan.Views
             }
             
             bool result = false;
+            location = null;
             try
             {
                 // The lowest accuracy with a 3-second timeout keeps the wait before the
@@ -408,8 +405,7 @@ namespace jalriVan.Views
             catch (Exception) { }
             finally
             {
-                // location is a field, so a location obtained on an earlier upload still counts as
-                // success here when the current request throws.
+                // location is cleared above, so only a location from this request counts.
                 if(location != null)
                 {
                     result = true;

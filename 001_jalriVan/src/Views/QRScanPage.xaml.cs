@@ -35,6 +35,11 @@ namespace jalriVan.Views
 		/// </summary>
 		void Handle_OnScanResult (Result result)
 		{
+			// Only the first result closes the page; the text stays set until the page below uses it.
+			if (jalriVan.Data.ShareVariableBank.QRText != null)
+			{
+				return;
+			}
 
 			Device.BeginInvokeOnMainThread (async () => {
 

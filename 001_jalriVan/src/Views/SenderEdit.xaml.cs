@@ -164,17 +164,15 @@ namespace jalriVan.Views
             else
             {
                 string[] SplitedQRText = AppUtils.QRCodeSpliter(QRText);
-                if (SplitedQRText.Length == 0)
+                if (SplitedQRText.Length < 5 || SplitedQRText[0].IndexOf("http") == -1)
                 {
                     DisplayAlert("エラー", "QRコードの情報が読み取れませんでした", "OK");
                 }
                 else
                 {
-                    // The split order is URL, user ID, password, volume, name. Any result with one
-                    // to four elements throws IndexOutOfRangeException here.
+                    // The split order is URL, user ID, password, volume, name.
                     SenderName.Text = System.Web.HttpUtility.UrlDecode(SplitedQRText[4]);
-                    // Drops everything before "http". If the first element has no "http", IndexOf
-                    // returns -1 and Substring throws.
+                    // Drops everything before "http".
                     URL.Text = SplitedQRText[0].Substring(SplitedQRText[0].IndexOf("http"));
                     UserID.Text = SplitedQRText[1];
                     Password.Text = SplitedQRText[2];
