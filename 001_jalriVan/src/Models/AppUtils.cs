@@ -101,6 +101,7 @@ namespace jalriVan.Models
 
         /*
          * QRコードの読み込み結果をYYY_YYYで区切って配列にする
+         * (An empty array when the text has not the five parts with the URL first.)
          */
         public static string[] QRCodeSpliter(string QRText)
         {
@@ -108,7 +109,11 @@ namespace jalriVan.Models
             {
                 string[] separator = { "YYY_YYY" };
 
-                return QRText.Split(separator, StringSplitOptions.None);
+                string[] parts = QRText.Split(separator, StringSplitOptions.None);
+                if (parts.Length >= 5 && parts[0].IndexOf("http") != -1)
+                {
+                    return parts;
+                }
             }
 
             return new string[0];

@@ -142,8 +142,8 @@ namespace jalriVan.Views
 
             string[] QRTextArr = Models.AppUtils.QRCodeSpliter(QRText);
           
-            // Fewer than five parts, or no URL, means the text could not be read, so no field is changed.
-            if (QRTextArr.Length < 5 || QRTextArr[0].IndexOf("http") == -1)
+            // An empty result means the text could not be split, so no field is changed.
+            if (QRTextArr.Length == 0)
             {
                 DisplayAlert("エラー", "QRコードの情報が読み取れませんでした", "OK");
                 return;

@@ -164,7 +164,7 @@ namespace jalriVan.Views
             else
             {
                 string[] SplitedQRText = AppUtils.QRCodeSpliter(QRText);
-                if (SplitedQRText.Length < 5 || SplitedQRText[0].IndexOf("http") == -1)
+                if (SplitedQRText.Length == 0)
                 {
                     DisplayAlert("エラー", "QRコードの情報が読み取れませんでした", "OK");
                 }
