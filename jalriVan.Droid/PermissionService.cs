@@ -22,7 +22,7 @@ namespace jalriVan.Droid
 		public bool AllowedLocationPermission()
 		{
 			//	アクセス権限確認
-			if ((int)Build.VERSION.SdkInt >= 23)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
 			{
 				Context context = MainActivity.Instance.ApplicationContext;
 				if (context.CheckSelfPermission(Manifest.Permission.AccessFineLocation) == Permission.Granted)
@@ -37,7 +37,7 @@ namespace jalriVan.Droid
 
 		public bool AllowedPhonePermission()
 		{
-			if ((int)Build.VERSION.SdkInt >= 23)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
 			{
 				Context context = MainActivity.Instance.ApplicationContext;
 				if (context.CheckSelfPermission(Manifest.Permission.CallPhone) == Permission.Granted)
@@ -52,7 +52,7 @@ namespace jalriVan.Droid
 
 		public bool AllowedReadContactPermission()
 		{
-			if ((int)Build.VERSION.SdkInt >= 23)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
 			{
 				Context context = MainActivity.Instance.ApplicationContext;
 				if (context.CheckSelfPermission(Manifest.Permission.ReadContacts) == Permission.Granted)
@@ -67,7 +67,7 @@ namespace jalriVan.Droid
 
 		public bool AllowedReadCalendarsPermission()
 		{
-			if ((int)Build.VERSION.SdkInt >= 23)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
 			{
 				Context context = MainActivity.Instance.ApplicationContext;
 				if (context.CheckSelfPermission(Manifest.Permission.ReadCalendar) == Permission.Granted)
@@ -82,7 +82,7 @@ namespace jalriVan.Droid
 
 		public bool AllowedCameraPermission()
 		{
-			if ((int)Build.VERSION.SdkInt >= 23)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
 			{
 				Context context = MainActivity.Instance.ApplicationContext;
 				if (context.CheckSelfPermission(Manifest.Permission.Camera) == Permission.Granted)
@@ -97,7 +97,7 @@ namespace jalriVan.Droid
 
 		public bool AllowedReadPhotoLibraryPermission()
 		{
-			if ((int)Build.VERSION.SdkInt >= 23)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
 			{
 				Context context = MainActivity.Instance.ApplicationContext;
 				if (context.CheckSelfPermission(Manifest.Permission.ReadExternalStorage) == Permission.Granted)
@@ -112,7 +112,7 @@ namespace jalriVan.Droid
 
 		public bool AllowedWritePhotoLibraryPermission()
 		{
-			if ((int)Build.VERSION.SdkInt >= 23)
+			if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
 			{
 				Context context = MainActivity.Instance.ApplicationContext;
 				if (context.CheckSelfPermission(Manifest.Permission.WriteExternalStorage) == Permission.Granted)

@@ -26,7 +26,7 @@ namespace jalriVan.Views
         {
             InitializeComponent();
 
-            CustomToolBar customToolBar = new CustomToolBar(Color.Azure, headerTitle , "終了" , 6);
+            CustomToolBar customToolBar = new CustomToolBar(Color.Azure, headerTitle , "終了" , CustomToolBar.ORDER_QUIT_WEB_WINDOW);
             // Inserted at index 0 so it lands in grid row 0, the 50-unit header row.
             maingrid.Children.Insert(0, customToolBar);
 

@@ -163,7 +163,7 @@ namespace jalriVan.Views
 			});
 
 			var PanEditing = PanObservable.SkipWhile(x => x.StatusType != GestureStatus.Running).TakeWhile(x => x.StatusType == GestureStatus.Running);
-			if (Device.RuntimePlatform == "Android")
+			if (Device.RuntimePlatform == Device.Android)
 			{
 				// On Android the Running events are sampled every 150 ms. The zero-valued Running
 				// event put in front gives the first sampled event a partner to pair with.
@@ -181,10 +181,10 @@ namespace jalriVan.Views
 				// Any other platform gets a zero step and the frame does not move.
 				switch (Device.RuntimePlatform)
 				{
-					case "iOS":
+					case Device.iOS:
 						delta = new Point(tuple.Total.X - tuple.PreTotal.X, tuple.Total.Y - tuple.PreTotal.Y);
 						break;
-					case "Android":
+					case Device.Android:
 						delta = new Point(tuple.Total.X, tuple.Total.Y);
 						break;
 					default:
@@ -479,7 +479,7 @@ namespace jalriVan.Views
 			// The 120 and 40 match the header (50), footer (30) and the 20-unit padding of
 			// parentLayout on each side. iOS also subtracts its 40+40 page padding.
 			var windowsHeight = (ShareVariableBank.ScreenHeight - 120);
-			if (Device.RuntimePlatform == "iOS")
+			if (Device.RuntimePlatform == Device.iOS)
 			{
 				windowsHeight -= iOSVerticalPadding;
 			}
@@ -896,7 +896,7 @@ namespace jalriVan.Views
 			// On iOS the totals are cumulative from the start of the drag. PrePoint turns them
 			// into per-event steps and is reset to zero in PanEnd for the next drag.
 			Point delta = new Point(e.TotalX, e.TotalY);
-			if (Device.RuntimePlatform.Equals("iOS")) {
+			if (Device.RuntimePlatform.Equals(Device.iOS)) {
 				delta = new Point(e.TotalX - PrePoint.X, e.TotalY - PrePoint.Y);
 				PrePoint = new Point(e.TotalX, e.TotalY);
 			}

@@ -25,7 +25,7 @@ namespace jalriVan.Views
         public ImageDelete()
         {
             InitializeComponent();
-            CustomToolBar toolBar = new CustomToolBar(Color.Lavender, Title, "完了", 2);
+            CustomToolBar toolBar = new CustomToolBar(Color.Lavender, Title, "完了", CustomToolBar.ORDER_DELETE_COMPLETE);
             maingrid.Children.Insert(0, toolBar);
 
             selectedImages = new List<SelectedImage>();

@@ -48,7 +48,7 @@ namespace jalriVan.Views
 		{
 			InitializeComponent();
 
-            toolbar = new CustomToolBar(Color.Azure, Title, "送信", 1);
+            toolbar = new CustomToolBar(Color.Azure, Title, "送信", CustomToolBar.ORDER_DATA_UPLOAD);
             maingrid.Children.Insert(0, toolbar);
 
             IsTabMoved = true;
@@ -80,7 +80,7 @@ namespace jalriVan.Views
             {
                 // On iOS only the permission is requested and the dialog result only ever sets the
                 // flag to true. IsLocationUse is never set to false anywhere in this class.
-                if (Device.RuntimePlatform.Equals("iOS"))
+                if (Device.RuntimePlatform.Equals(Device.iOS))
                 {
                     var result = await CrossPermissions.Current.RequestPermissionAsync<LocationWhenInUsePermission>();
                     if (result == PermissionStatus.Granted)
@@ -88,7 +88,7 @@ namespace jalriVan.Views
                         IsLocationUse = true;
                     }
                 }
-                else if (Device.RuntimePlatform.Equals("Android"))
+                else if (Device.RuntimePlatform.Equals(Device.Android))
                 {
                     // Once the Android GPS prompt has been created, later appearances return here,
                     // so the alert is shown at most once for each page instance. The rest of
@@ -115,7 +115,7 @@ namespace jalriVan.Views
         protected override bool OnBackButtonPressed()
         {
 
-            if (Device.RuntimePlatform.Equals("Android"))
+            if (Device.RuntimePlatform.Equals(Device.Android))
             {
                 DependencyService.Get<IBackDoublePressService>().BackButtonTapped();
             }
@@ -262,7 +262,7 @@ namespace jalriVan.Views
             CallButtonsSetEnable(false);
 
             // ライブラリ呼び出し権限へのアクセス可否チェック
-            if (Device.RuntimePlatform == "Android")
+            if (Device.RuntimePlatform == Device.Android)
             {
                 var StorageStatus = await PermissionUtils.CheckPermissions(Permission.Storage);
                 var MediaLibraryStatus = await PermissionUtils.CheckPermissions(Permission.MediaLibrary);
@@ -371,7 +371,7 @@ namespace jalriVan.Views
         private async Task<Boolean> GetGeolocationAsync()
         {
             // Android の場合は念のため権限の確認をもう一回
-            if (Device.RuntimePlatform == "Android")
+            if (Device.RuntimePlatform == Device.Android)
             {
                 // The request is made again on Android just before the location is read, and a
                 // refusal reports failure without raising an exception.

@@ -90,7 +90,7 @@ namespace jalriVan.Views
 
         protected override bool OnBackButtonPressed()
         {
-            if (Device.RuntimePlatform.Equals("Android"))
+            if (Device.RuntimePlatform.Equals(Device.Android))
             {
                 DependencyService.Get<IBackDoublePressService>().BackButtonTapped();
             }

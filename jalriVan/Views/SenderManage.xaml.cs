@@ -108,9 +108,9 @@ namespace jalriVan.Views
         protected override bool OnBackButtonPressed()
         //この物理ボタンは無効化しておく
         {
-            // Back does not close this page; it switches the main page to index 1 instead.
+            // Back does not close this page; it switches the main page to the image tab instead.
             // Returning true stops the default back navigation.
-            App.Main.CurrentPageMove(1);
+            App.Main.CurrentPageMove(MainPage.CHILDREN_IMAGE_SELECT);
             return true;
         }
 

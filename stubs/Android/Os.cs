@@ -28,6 +28,7 @@ namespace Android.OS
     public enum BuildVersionCodes
     {
         Kitkat = 19,
+        M = 23,
         R = 30,
     }
 
