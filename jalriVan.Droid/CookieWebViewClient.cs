@@ -70,8 +70,8 @@ namespace jalriVan.Droid
 			int currentIndex = history.CurrentIndex;
 			// Index 0 is the first history entry, so going back needs an index of at least 1.
 			// Going forward needs an entry after the current one.
-			ShareVariableBank.CanGoBack = currentIndex < 1 ? false : true;
-			ShareVariableBank.CanGoForward = currentIndex < history.Size - 1 ? true : false;
+			ShareVariableBank.CanGoBack = currentIndex >= 1;
+			ShareVariableBank.CanGoForward = currentIndex < history.Size - 1;
 
 			var eventArgs = new CookieNavigatedEventArgs()
 			{

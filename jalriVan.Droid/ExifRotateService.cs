@@ -22,7 +22,7 @@ namespace jalriVan.Droid
 			// False means the full pixel data is decoded, not just the size.
 			option.InJustDecodeBounds = false;
 
-			var Bitmap = BitmapFactory.DecodeFile((FilePath), option);
+			var Bitmap = BitmapFactory.DecodeFile(FilePath, option);
 
 			try
 			{

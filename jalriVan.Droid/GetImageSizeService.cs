@@ -20,19 +20,15 @@ namespace jalriVan.Droid
 		{
 			BitmapFactory.Options option = new BitmapFactory.Options();
 			option.InJustDecodeBounds = true;
-			Bitmap bitmap = null;
 			var stream = new System.IO.FileStream(imageSource, FileMode.Open, FileAccess.Read);
 			// With InJustDecodeBounds set this returns null. The size comes from OutWidth and
 			// OutHeight.
-			bitmap = BitmapFactory.DecodeStream(stream,null, option);
+			BitmapFactory.DecodeStream(stream,null, option);
 			stream.Dispose();
 
 
 			// OutWidth and OutHeight are -1 if the file could not be decoded as an image.
-			var width= (double)option.OutWidth;
-			var height = (double)option.OutHeight;
-
-			Size width_Height = new Size(width, height);
+			Size width_Height = new Size(option.OutWidth, option.OutHeight);
 
 			// The size is already known, so the task only wraps the result.
 			return Task.Run(() =>

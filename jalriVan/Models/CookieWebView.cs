@@ -34,21 +34,14 @@ namespace jalriVan.Models
 
         public virtual void OnNavigated(CookieNavigatedEventArgs args)
         {
-            var Navigated = this.Navigated;
             Cookies = args.Cookies;
-            if (Navigated != null)
-            {
-
-                Navigated(this, args);
-            }
+            Navigated?.Invoke(this, args);
         }
 
         public event WebViewNavigatingHandler Navigating;
 
         public virtual void OnNavigating(CookieNavigationEventArgs args)
         {
-            var Navigating = this.Navigating;
-
             Navigating?.Invoke(this, args);
         }
     }

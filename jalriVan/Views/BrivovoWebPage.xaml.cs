@@ -30,7 +30,7 @@ namespace jalriVan.Views
             // Inserted at index 0 so it lands in grid row 0, the 50-unit header row.
             maingrid.Children.Insert(0, customToolBar);
 
-            brivoVoWebView.Navigated += (object sender, CookieNavigatedEventArgs args) => BrivoVoWebView_Navigated(sender, args);
+            brivoVoWebView.Navigated += BrivoVoWebView_Navigated;
             brivoVoWebView.Navigating += BrivoVoWebView_Navigating;
             brivoVoWebView.LinkClicked += BrivoVoWebView_LinkClicked;
             brivoVoWebView.Source = logonUrl;

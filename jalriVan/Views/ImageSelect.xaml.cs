@@ -273,8 +273,7 @@ namespace jalriVan.Views
                 }
             }
 
-            Task<List<Uri>> GetUri = DependencyService.Get<IPhotoPickerService>().GetImagePathAsync();
-            var UriList = await GetUri;
+            var UriList = await DependencyService.Get<IPhotoPickerService>().GetImagePathAsync();
 
             if (UriList == null)
             {

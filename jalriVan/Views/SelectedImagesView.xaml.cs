@@ -23,10 +23,7 @@ namespace jalriVan.Views
             InitializeComponent();
 			disable = false;
             Instance = this;
-            ShareVariableBank.SelectedImages.CollectionChanged += (sender, e) =>
-            {
-                ReloadView(sender, e);
-            };
+            ShareVariableBank.SelectedImages.CollectionChanged += ReloadView;
         }
 
         /// <summary>
@@ -35,12 +32,10 @@ namespace jalriVan.Views
         /// </summary>
         private void ReloadView(object sender, NotifyCollectionChangedEventArgs e)
         {
-            var array = e.NewItems;
-            var action = e.Action;
-            switch (action)
+            switch (e.Action)
             {
                 case NotifyCollectionChangedAction.Add:
-                    foreach (var selected in array)
+                    foreach (var selected in e.NewItems)
                     {
                         Grid recordGrid = GetRecordGridWithSelectedImage((SelectedImage)selected);
                         gridlayout.Children.Add(recordGrid);
@@ -52,7 +47,7 @@ namespace jalriVan.Views
                     gridlayout.Children.RemoveAt(e.OldStartingIndex);
                     break;
                 case NotifyCollectionChangedAction.Replace:
-                    foreach (var selected in array)
+                    foreach (var selected in e.NewItems)
                     {
                         Grid replaceGrid = GetRecordGridWithSelectedImage((SelectedImage)selected);
                         // Overwrites the row at the old start index; with more than one new item
@@ -204,9 +199,9 @@ namespace jalriVan.Views
             {
                 for (var i = 0; i < gridlayout.Children.Count; i++)
                 {
-                    var test = (((((gridlayout.Children[i] as Grid).Children)[1] as Frame).Content) as ScrollView).Content as Label;
-                    if (test.Text == null || test.Text.Length == 0)
-                        ((((((gridlayout.Children[i] as Grid).Children)[1] as Frame).Content) as ScrollView).Content as Label).Text = DEFAULT_DESCRIPTION;
+                    var commentLabel = (((gridlayout.Children[i] as Grid).Children[1] as Frame).Content as ScrollView).Content as Label;
+                    if (commentLabel.Text == null || commentLabel.Text.Length == 0)
+                        commentLabel.Text = DEFAULT_DESCRIPTION;
                 }
             }
 
@@ -216,9 +211,9 @@ namespace jalriVan.Views
                 {
                     // On the Delete page the placeholder text is blanked so it does not show as a
                     // comment.
-                    if (((((((gridlayout.Children[i] as Grid).Children)[1] as Frame).Content) as ScrollView).Content as Label)
-                        .Text == DEFAULT_DESCRIPTION)
-                        ((((((gridlayout.Children[i] as Grid).Children)[1] as Frame).Content) as ScrollView).Content as Label).Text = "";
+                    var commentLabel = (((gridlayout.Children[i] as Grid).Children[1] as Frame).Content as ScrollView).Content as Label;
+                    if (commentLabel.Text == DEFAULT_DESCRIPTION)
+                        commentLabel.Text = "";
                 }
             }
         }

@@ -79,9 +79,7 @@ namespace jalriVan.Views
             else 
             {
 
-                var RT = App.Database.SaveSenderAsync(senderdata);
-
-                var item = RT.Result;
+                App.Database.SaveSenderAsync(senderdata).Wait();
 
                 // The list is updated only after the database save has returned, so it shows only
                 // entries that were written.

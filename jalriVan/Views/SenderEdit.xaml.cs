@@ -108,7 +108,7 @@ namespace jalriVan.Views
             {
                 // Blocks on the delete result so the row is gone before the in-memory list and the
                 // sender file are cleared.
-                var delete_result = App.Database.DeleteSenderAsync(EditingSender).Result;
+                App.Database.DeleteSenderAsync(EditingSender).Wait();
                 App.Manage.DeleteItemSource(EditingIndex);
                 ShareVariableBank.KeepingSender = null;
                 // Removes the file that holds the kept sender, matching KeepingSender being set to
@@ -131,7 +131,7 @@ namespace jalriVan.Views
                 {
                     await Navigation.PushModalAsync(new QRScanPage());
                 }
-            }catch(System.UnauthorizedAccessException ex)
+            }catch(System.UnauthorizedAccessException)
             {
                 await DisplayAlert("警告", "カメラ及びライブラリへのアクセスを許可してください", "OK");
             }catch (Plugin.Media.Abstractions.MediaPermissionException)

@@ -40,9 +40,8 @@ namespace jalriVan.Views
             // The file holds the index of the last selected item as text. The index is only valid
             // while the list order matches the order in which it was written.
             if(System.IO.File.Exists(ShareVariableBank.SenderPath)) {
-                string tmp = System.IO.File.ReadAllText(ShareVariableBank.SenderPath);
-                var it = GetItemSource(int.Parse(tmp));
-                listView.SelectedItem = it;
+                string savedIndex = System.IO.File.ReadAllText(ShareVariableBank.SenderPath);
+                listView.SelectedItem = GetItemSource(int.Parse(savedIndex));
             }
         }
         /// <summary>
