@@ -53,9 +53,9 @@ namespace jalriVan.Droid
 			var cookies = cookie.Split(';');
 			// Android joins the cookies with "; ". Only the first '=' splits a field, and a field
 			// without '=' is a cookie with an empty value.
-			foreach (var cookeField in cookies)
+			foreach (var cookieField in cookies)
 			{
-				var pair = cookeField.Trim().Split(new[] { '=' }, 2);
+				var pair = cookieField.Trim().Split(new[] { '=' }, 2);
 
 				// Anything from the first ':' in the name onward is dropped, so "a:b=1" becomes
 				// the name "a" with value "1".

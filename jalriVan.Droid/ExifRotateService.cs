@@ -22,7 +22,7 @@ namespace jalriVan.Droid
 			// False means the full pixel data is decoded, not just the size.
 			option.InJustDecodeBounds = false;
 
-			var Bitmap = BitmapFactory.DecodeFile(FilePath, option);
+			var bitmap = BitmapFactory.DecodeFile(FilePath, option);
 
 			try
 			{
@@ -42,7 +42,7 @@ namespace jalriVan.Droid
 							matrix.PreRotate(180);
 							// Width and height swap for 90 degree turns: a 4000x3000 source
 							// becomes 3000x4000.
-							Bitmap = Bitmap.CreateBitmap(Bitmap, 0, 0, Bitmap.Width, Bitmap.Height, matrix, false);
+							bitmap = Bitmap.CreateBitmap(bitmap, 0, 0, bitmap.Width, bitmap.Height, matrix, false);
 							matrix.Dispose();
 							matrix = null;
 							break;
@@ -50,35 +50,35 @@ namespace jalriVan.Droid
 						case "4":
 							//180度回転して正しい位置にする
 							matrix.PreRotate(180);
-							Bitmap = Bitmap.CreateBitmap(Bitmap, 0, 0, Bitmap.Width, Bitmap.Height, matrix, false);
+							bitmap = Bitmap.CreateBitmap(bitmap, 0, 0, bitmap.Width, bitmap.Height, matrix, false);
 							matrix.Dispose();
 							matrix = null;
 							break;
 						case "5":
 							//時計回りに90度回転して正しい位置にする
 							matrix.PreRotate(90);
-							Bitmap = Bitmap.CreateBitmap(Bitmap, 0, 0, Bitmap.Width, Bitmap.Height, matrix, false);
+							bitmap = Bitmap.CreateBitmap(bitmap, 0, 0, bitmap.Width, bitmap.Height, matrix, false);
 							matrix.Dispose();
 							matrix = null;
 							break;
 						case "6":
 							//時計回りに90度回転して正しい位置にする
 							matrix.PreRotate(90);
-							Bitmap = Bitmap.CreateBitmap(Bitmap, 0, 0, Bitmap.Width, Bitmap.Height, matrix, false);
+							bitmap = Bitmap.CreateBitmap(bitmap, 0, 0, bitmap.Width, bitmap.Height, matrix, false);
 							matrix.Dispose();
 							matrix = null;
 							break;
 						case "7":
 							//反時計回りに90度回転して正しい位置にする
 							matrix.PreRotate(-90);
-							Bitmap = Bitmap.CreateBitmap(Bitmap, 0, 0, Bitmap.Width, Bitmap.Height, matrix, false);
+							bitmap = Bitmap.CreateBitmap(bitmap, 0, 0, bitmap.Width, bitmap.Height, matrix, false);
 							matrix.Dispose();
 							matrix = null;
 							break;
 						case "8":
 							//反時計回りに90度回転して正しい位置にする
 							matrix.PreRotate(-90);
-							Bitmap = Bitmap.CreateBitmap(Bitmap, 0, 0, Bitmap.Width, Bitmap.Height, matrix, false);
+							bitmap = Bitmap.CreateBitmap(bitmap, 0, 0, bitmap.Width, bitmap.Height, matrix, false);
 							matrix.Dispose();
 							matrix = null;
 							break;
@@ -92,9 +92,9 @@ namespace jalriVan.Droid
 				try {
 					using (Stream stream = new FileStream(imageUrl, FileMode.Create, FileAccess.Write))
 					{
-						Bitmap.Compress(Bitmap.CompressFormat.Jpeg, 100, stream);
+						bitmap.Compress(Bitmap.CompressFormat.Jpeg, 100, stream);
 					}
-					Bitmap.Dispose();
+					bitmap.Dispose();
 				} catch (Java.IO.FileNotFoundException)
 				{
 					System.Console.WriteLine("FILENOTFOUND");
@@ -123,7 +123,7 @@ namespace jalriVan.Droid
 		{
 			var context = Android.App.Application.Context;
 			var stream = context.ContentResolver.OpenInputStream(uri);
-			var Bitmap = BitmapFactory.DecodeStream(stream);
+			var bitmap = BitmapFactory.DecodeStream(stream);
 			stream.Close();
 
 			try
@@ -141,42 +141,42 @@ namespace jalriVan.Droid
 						case "3":
 							//180度回転して正しい位置にする
 							matrix.PreRotate(180);
-							Bitmap = Bitmap.CreateBitmap(Bitmap, 0, 0, Bitmap.Width, Bitmap.Height, matrix, false);
+							bitmap = Bitmap.CreateBitmap(bitmap, 0, 0, bitmap.Width, bitmap.Height, matrix, false);
 							matrix.Dispose();
 							matrix = null;
 							break;
 						case "4":
 							//180度回転して正しい位置にする
 							matrix.PreRotate(180);
-							Bitmap = Bitmap.CreateBitmap(Bitmap, 0, 0, Bitmap.Width, Bitmap.Height, matrix, false);
+							bitmap = Bitmap.CreateBitmap(bitmap, 0, 0, bitmap.Width, bitmap.Height, matrix, false);
 							matrix.Dispose();
 							matrix = null;
 							break;
 						case "5":
 							//時計回りに90度回転して正しい位置にする
 							matrix.PreRotate(90);
-							Bitmap = Bitmap.CreateBitmap(Bitmap, 0, 0, Bitmap.Width, Bitmap.Height, matrix, false);
+							bitmap = Bitmap.CreateBitmap(bitmap, 0, 0, bitmap.Width, bitmap.Height, matrix, false);
 							matrix.Dispose();
 							matrix = null;
 							break;
 						case "6":
 							//時計回りに90度回転して正しい位置にする
 							matrix.PreRotate(90);
-							Bitmap = Bitmap.CreateBitmap(Bitmap, 0, 0, Bitmap.Width, Bitmap.Height, matrix, false);
+							bitmap = Bitmap.CreateBitmap(bitmap, 0, 0, bitmap.Width, bitmap.Height, matrix, false);
 							matrix.Dispose();
 							matrix = null;
 							break;
 						case "7":
 							//反時計回りに90度回転して正しい位置にする
 							matrix.PreRotate(-90);
-							Bitmap = Bitmap.CreateBitmap(Bitmap, 0, 0, Bitmap.Width, Bitmap.Height, matrix, false);
+							bitmap = Bitmap.CreateBitmap(bitmap, 0, 0, bitmap.Width, bitmap.Height, matrix, false);
 							matrix.Dispose();
 							matrix = null;
 							break;
 						case "8":
 							//反時計回りに90度回転して正しい位置にする
 							matrix.PreRotate(-90);
-							Bitmap = Bitmap.CreateBitmap(Bitmap, 0, 0, Bitmap.Width, Bitmap.Height, matrix, false);
+							bitmap = Bitmap.CreateBitmap(bitmap, 0, 0, bitmap.Width, bitmap.Height, matrix, false);
 							matrix.Dispose();
 							matrix = null;
 							break;
@@ -188,11 +188,11 @@ namespace jalriVan.Droid
 				string imageUrl = AppUtils.GetImagePathLocalArea(true);
 				try
 				{
-					using (Stream stream2 = new FileStream(imageUrl, FileMode.Create, FileAccess.Write))
+					using (Stream outputStream = new FileStream(imageUrl, FileMode.Create, FileAccess.Write))
 					{
-						Bitmap.Compress(Bitmap.CompressFormat.Jpeg, 100, stream2);
+						bitmap.Compress(Bitmap.CompressFormat.Jpeg, 100, outputStream);
 					}
-					Bitmap.Dispose();
+					bitmap.Dispose();
 				}
 				catch (Java.IO.FileNotFoundException)
 				{

@@ -137,17 +137,17 @@ namespace jalriVan.Droid
 					// single pick is straightened by EXIF.
 					if (intent.ClipData == null)
 					{
-						Android.Net.Uri uri1 = intent.Data;
+						Android.Net.Uri uri = intent.Data;
 						//ファイルパスの変換
-						string path = GetPathFromUri(context, uri1);
+						string path = GetPathFromUri(context, uri);
 						if (path == null)
 						{
-							path = GetPathIFNull(uri1);
+							path = GetPathIFNull(uri);
 						}
 						// An empty path is a file that could not be used; the user has been told.
 						if (path != "")
 						{
-							path =  ExifRotateService.ExifRotationFromLibrary(uri1, path);
+							path =  ExifRotateService.ExifRotationFromLibrary(uri, path);
 
 							uris.Add(new System.Uri(path));
 						}
@@ -157,14 +157,14 @@ namespace jalriVan.Droid
 						for (int i = 0; i < intent.ClipData.ItemCount; i++)
 						{
 							Android.Net.Uri uri = intent.ClipData.GetItemAt(i).Uri;
-							string path2 = GetPathFromUri(context, uri);
-							if (path2 == null)
+							string path = GetPathFromUri(context, uri);
+							if (path == null)
 							{
-								path2 = GetPathIFNull(uri);
+								path = GetPathIFNull(uri);
 							}
-							if (path2 != "")
+							if (path != "")
 							{
-								uris.Add(new System.Uri(path2));
+								uris.Add(new System.Uri(path));
 							}
 						}
 					}

@@ -16,9 +16,9 @@ namespace jalriVan.Droid
 	public class OpenSettingService : IOpenSettings
 	{
 		/// <summary>
-		/// Despite the member name, this opens the location source settings screen.
+		/// Opens the location source settings screen.
 		/// </summary>
-		void IOpenSettings.StartInputMethodSettings()
+		void IOpenSettings.StartLocationSourceSettings()
 		{
 			var intent = new Intent(Android.Provider.Settings.ActionLocationSourceSettings);
 			MainActivity.Instance.StartActivity(intent);

@@ -3,8 +3,8 @@ namespace jalriVan.Models
     public interface IOpenSettings
     {
         /// <summary>
-        /// Opens the system settings for input methods.
+        /// Opens the system settings for the location sources.
         /// </summary>
-        void StartInputMethodSettings();
+        void StartLocationSourceSettings();
     }
 }

@@ -85,8 +85,8 @@ namespace jalriVan.Views
         {
             // Moves to the second-to-last child page; with 4 children this selects index 2.
             // Returning true stops the default back handling.
-            int Index = jalriVan.App.Main.Children.Count;
-            jalriVan.App.Main.CurrentPageMove(Index - 2);
+            int ChildrenCount = jalriVan.App.Main.Children.Count;
+            jalriVan.App.Main.CurrentPageMove(ChildrenCount - 2);
             return true;
         }
     }

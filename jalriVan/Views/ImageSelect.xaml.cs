@@ -102,7 +102,7 @@ namespace jalriVan.Views
                     if (await GPSRequestTask)
                     {
                         Device.BeginInvokeOnMainThread(
-                            () => DependencyService.Get<IOpenSettings>().StartInputMethodSettings()
+                            () => DependencyService.Get<IOpenSettings>().StartLocationSourceSettings()
                             );
                     }
                 }
@@ -162,10 +162,10 @@ namespace jalriVan.Views
             }
             else if (File.Exists(ShareVariableBank.SenderPath))
             {
-                // The file holds a sender id as text. A non-numeric value makes int.Parse throw,
-                // and the looked-up sender is dereferenced without a null check.
-                string pout = File.ReadAllText(ShareVariableBank.SenderPath);
-                SenderKeep = App.Manage.GetItemSource(int.Parse(pout));
+                // The file holds the sender's index in the list as text. A non-numeric value makes
+                // int.Parse throw, and the looked-up sender is dereferenced without a null check.
+                string savedIndex = File.ReadAllText(ShareVariableBank.SenderPath);
+                SenderKeep = App.Manage.GetItemSource(int.Parse(savedIndex));
                 senderView.SetText(SenderKeep.SenderName);
             }
             else
@@ -539,20 +539,20 @@ namespace jalriVan.Views
 
                 // Parts from index 5 onward are joined back with spaces, so an id that itself
                 // contained colons becomes one string. Example: "a:b:c:d:12:34" gives the id "12
-                // 34" and sets needColon to false; "a:b:c:d:12" gives "12" with needColon still
+                // 34" and sets isSingleID to false; "a:b:c:d:12" gives "12" with isSingleID still
                 // true.
                 string id = result_parts[4];
-                bool needColon = true;
+                bool isSingleID = true;
                 for (int i = 5; i < result_parts.Length; i++)
                 {
                     id = id + " " + result_parts[i];
-                    needColon = false;
+                    isSingleID = false;
                 }
 
                 // 送信先画面への接続URLを作成
                 string rootPath = AppUtils.GetContainerUrlString(ConnectSender.URL);
                 string connectUrl = AppUtils.GetConnectionUrlString(rootPath, ConnectSender.UserID, ConnectSender.Password);
-                string forwardUrl = AppUtils.GetForwardUrlString(rootPath, ConnectSender.VolumeName, id, needColon);
+                string forwardUrl = AppUtils.GetForwardUrlString(rootPath, ConnectSender.VolumeName, id, isSingleID);
 
                 if (connectUrl != null)
                 {

@@ -94,8 +94,8 @@ namespace jalriVan.Views
             // All three buttons share one font size, worked out from the page width and the number
             // of buttons.
             int ButtonCount = buttonGrid.Children.Count;
-            int ButtonRaw = 5;
-            var ButtonFontSize = AppUtils.ButtonFontChuner(width, ButtonCount, ButtonRaw);
+            int MessageLength = 5;
+            var ButtonFontSize = AppUtils.ButtonFontChuner(width, ButtonCount, MessageLength);
             webconnect.FontSize = ButtonFontSize;
             editsender.FontSize = ButtonFontSize;
             addsender.FontSize = ButtonFontSize;
@@ -146,14 +146,14 @@ namespace jalriVan.Views
         private void OnListViewItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
             AllButtonsSetEnable(true);
-            Sender tmp = e.SelectedItem as Sender;
-            if (tmp != null)
+            Sender selectedSender = e.SelectedItem as Sender;
+            if (selectedSender != null)
             {
                 // This saves the position rather than the item, so the constructor can restore the
                 // selection by index.
                 System.IO.File.WriteAllText(ShareVariableBank.SenderPath,
-                                            ItemSource.IndexOf(tmp).ToString());
-                ShareVariableBank.KeepingSender = tmp;
+                                            ItemSource.IndexOf(selectedSender).ToString());
+                ShareVariableBank.KeepingSender = selectedSender;
             }
         }
 
