@@ -7,7 +7,6 @@ using Android;
 using Android.Content;
 using Android.Locations;
 using Android.OS;
-using Android.Util;
 using Android.Widget;
 
 [assembly: Xamarin.Forms.Dependency(typeof(jalriVan.Droid.OpenSettingService))]

@@ -10,7 +10,6 @@ using Android.Widget;
 using jalriVan.Models;
 using Xamarin.Forms;
 using Android.Content.Res;
-using static Java.Util.Jar.Attributes;
 
 namespace jalriVan.Droid
 {

@@ -52,12 +52,6 @@ namespace Android.Runtime
     public sealed class GeneratedEnumAttribute : Attribute { }
 }
 
-namespace Android.Util
-{
-    /// <summary>Android's log; the app names its namespace but writes to it nowhere.</summary>
-    public static class Log { }
-}
-
 namespace Android.Views
 {
     public sealed class MotionEvent
@@ -143,10 +137,4 @@ namespace Java.IO
 
         public override string ToString() => path;
     }
-}
-
-namespace Java.Util.Jar
-{
-    /// <summary>Java's manifest attributes; the app imports its members but uses none.</summary>
-    public class Attributes { }
 }
